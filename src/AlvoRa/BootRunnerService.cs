@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using AlvoRa.Domain;
 using NorreZo.Infrastructure;
 
 namespace AlvoRa
@@ -27,6 +29,21 @@ namespace AlvoRa
 
 
             Trace.TraceInformation("BootRunnerService.ctor done");
+        }
+
+        /// <summary>
+        /// Boots the runtime file in the runtime domain; symbols are read from "&lt;name&gt;.pdb"
+        /// files beside it.
+        /// </summary>
+        public RunnableObjectWrapper Run(BootOptions bootOptions)
+        {
+            Trace.TraceInformation("BootRunnerService.Run called: " + bootOptions);
+
+            var runnerType = typeof(AppDomainRunner);
+            var runner = (AppDomainRunner) _appDomain.CreateInstanceAndUnwrap(runnerType.Assembly.FullName, runnerType.FullName);
+            var content = File.ReadAllText(_runtimeFilePath);
+            var pdbLocation = Path.GetDirectoryName(Path.GetFullPath(_runtimeFilePath));
+            return runner.Run(bootOptions, content, pdbLocation);
         }
     }
 
