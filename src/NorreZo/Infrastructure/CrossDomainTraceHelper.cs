@@ -95,26 +95,28 @@ namespace NorreZo.Infrastructure
         {
             try
             {
-                var process = Process.GetCurrentProcess();
-                // The log file is the process executable path plus ".log", and it is only appended
-                // to when it already exists.
-                var logFileName = Process.GetCurrentProcess().MainModule.FileName + ".log";
-                if(File.Exists(logFileName))
+                using (var process = Process.GetCurrentProcess())
                 {
-                    try
+                    // The log file is the process executable path plus ".log", and it is only appended
+                    // to when it already exists.
+                    var logFileName = process.MainModule.FileName + ".log";
+                    if(File.Exists(logFileName))
                     {
-                        File.AppendAllText(logFileName, string.Format("[{0},PID:{1},TID:{2},TName:{3}]:{4}", 
-                                                                          DateTime.Now,
-                                                                          process.Id,
-                                                                          System.Threading.Thread.CurrentThread.ManagedThreadId, 
-                                                                          System.Threading.Thread.CurrentThread.Name, 
-                                                                          text));
-                    }
-                    catch (UnauthorizedAccessException)
-                    {
-                        // If the file is locked, waits 1 to 50 ms and drops that message without
-                        // retrying.
-                        System.Threading.Thread.Sleep((int)(Math.Ceiling(new Random().NextDouble() * 50)));
+                        try
+                        {
+                            File.AppendAllText(logFileName, string.Format("[{0},PID:{1},TID:{2},TName:{3}]:{4}", 
+                                                                              DateTime.Now,
+                                                                              process.Id,
+                                                                              System.Threading.Thread.CurrentThread.ManagedThreadId, 
+                                                                              System.Threading.Thread.CurrentThread.Name, 
+                                                                              text));
+                        }
+                        catch (UnauthorizedAccessException)
+                        {
+                            // If the file is locked, waits 1 to 50 ms and drops that message without
+                            // retrying.
+                            System.Threading.Thread.Sleep((int)(Math.Ceiling(new Random().NextDouble() * 50)));
+                        }
                     }
                 }
 
