@@ -50,7 +50,7 @@ namespace AlvoRa
                 var assembly = AppDomain.CurrentDomain.GetAssemblies().Where(aw => aw.GetName().Name == assemblyName.Name).FirstOrDefault();
                 if (assembly == null)
                 {
-                    var elem = files.Elements().Where(e => e.Attributes().Where(ax => ax.Name == (XName) "name" && ax.Value == assemblyName.Name).Count() > 0).FirstOrDefault();
+                    var elem = files.Elements().Where(e => e.Attributes().Where(ax => ax.Name == "name" && ax.Value == assemblyName.Name).Count() > 0).FirstOrDefault();
                     if (elem != null)
                     {
                         assembly = LoadAssembly(elem, pdbLocation);
@@ -75,7 +75,7 @@ namespace AlvoRa
             // Groups children by whether their name matches mainAssembly; the true key exists only
             // if there is at least one match.
             var elements = files.Elements()
-                                .GroupBy(e => e.Attributes().Where(a => a.Name == (XName) "name" && a.Value == mainAssembly).Count() > 0)
+                                .GroupBy(e => e.Attributes().Where(a => a.Name == "name" && a.Value == mainAssembly).Count() > 0)
                                 .ToDictionary(a => a.Key, a => a);
 
             if (!elements.ContainsKey(true))
@@ -94,7 +94,7 @@ namespace AlvoRa
             if (runtimeInfo != null)
             {
                 var runtimeVersion = runtimeInfo.GetField("RuntimeVersion");
-                var version = files.Attribute((XName)"version").Value;
+                var version = files.Attribute("version").Value;
                 runtimeVersion.SetValue(null, new Version(version));
             }
         }
@@ -128,7 +128,7 @@ namespace AlvoRa
                     var assembly = AppDomain.CurrentDomain.GetAssemblies().Where(aw => aw.GetName().Name == assemblyName.Name).FirstOrDefault();
                     if (assembly == null)
                     {
-                        var elem = files.Elements().Where(e => e.Attributes().Where(ax => ax.Name == (XName) "name" && ax.Value == assemblyName.Name).Count() > 0).FirstOrDefault();
+                        var elem = files.Elements().Where(e => e.Attributes().Where(ax => ax.Name == "name" && ax.Value == assemblyName.Name).Count() > 0).FirstOrDefault();
                         if (elem != null)
                         {
                             assembly = LoadAssembly(elem, pdbLocation);
@@ -158,7 +158,7 @@ namespace AlvoRa
             {
                 // Loads every bundle assembly not yet in the domain. GetTypes forces its
                 // references to resolve now rather than later.
-                if(AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name == (string)asmXElement.Attribute((XName) "name")).FirstOrDefault() == null)
+                if(AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name == (string)asmXElement.Attribute("name")).FirstOrDefault() == null)
                     LoadAssembly(asmXElement, pdbLocation).GetTypes();
             }
 
@@ -166,7 +166,7 @@ namespace AlvoRa
             if (runtimeInfo != null)
             {
                 var runtimeVersion = runtimeInfo.GetField("RuntimeVersion");
-                var version = files.Attribute((XName) "version").Value;
+                var version = files.Attribute("version").Value;
                 runtimeVersion.SetValue(null, new Version(version));
             }
 
@@ -210,7 +210,7 @@ namespace AlvoRa
         /// </summary>
         static Assembly LoadAssembly(XElement asmXElement, string pdbLocation)
         {
-            var name = asmXElement.Attributes((XName) "name").First().Value;
+            var name = asmXElement.Attributes("name").First().Value;
             var pdbFilename = Path.Combine(pdbLocation, name + ".pdb");
             var bytes = Convert.FromBase64String(asmXElement.Value);
 

@@ -12,7 +12,7 @@ namespace AlvoRa.Domain.BootAssemblyStrategies
         {
             // Boolean.Parse throws on a "boot" value other than "true" or "false", whatever the
             // case.
-            var elements = allAssemblies.GroupBy(e => e.Attributes().Where(a => a.Name == (XName)"boot" && Boolean.Parse(a.Value)).Count() > 0)
+            var elements = allAssemblies.GroupBy(e => e.Attributes().Where(a => a.Name == "boot" && Boolean.Parse(a.Value)).Count() > 0)
                 .ToDictionary(a => a.Key, a => a);
 
             if (!elements.ContainsKey(true))

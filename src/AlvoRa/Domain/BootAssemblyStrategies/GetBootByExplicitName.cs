@@ -18,7 +18,7 @@ namespace AlvoRa.Domain.BootAssemblyStrategies
         public void GetBootAssemblies(IEnumerable<XElement> allAssemblies, out XElement bootAssembly, out IEnumerable<XElement> nonBootAssemblies)
         {
             // The name match is exact and case-sensitive against the "name" attribute.
-            var elements = allAssemblies.GroupBy(e => e.Attributes().Where(a => a.Name == (XName)"name" && a.Value == this._bootAssemblyName).Count() > 0)
+            var elements = allAssemblies.GroupBy(e => e.Attributes().Where(a => a.Name == "name" && a.Value == this._bootAssemblyName).Count() > 0)
                                 .ToDictionary(a => a.Key, a => a);
 
             if (!elements.ContainsKey(true))
