@@ -84,8 +84,7 @@ namespace AlvoRa
                 throw new ApplicationException("Boot assembly not found");
             }
 
-            var assemblyXElement = elements[true].First();
-            var runnerAssembly = LoadAssembly(assemblyXElement,pdbLocation);
+            var runnerAssembly = LoadAssembly(elements[true].First(), pdbLocation);
 
             // By convention the type is named "<AssemblyName>.RuntimeInfo". Its static
             // RuntimeVersion field receives the bundle's version, and a missing version attribute
@@ -151,8 +150,7 @@ namespace AlvoRa
             IEnumerable<XElement> nonBootAssemblies;
             getBootAssembly.GetBootAssemblies(files.Elements(), out bootAssembly, out nonBootAssemblies);
 
-            var assemblyXElement = bootAssembly;
-            var runnerAssembly = LoadAssembly(assemblyXElement, pdbLocation);
+            var runnerAssembly = LoadAssembly(bootAssembly, pdbLocation);
 
             foreach (var asmXElement in nonBootAssemblies)
             {

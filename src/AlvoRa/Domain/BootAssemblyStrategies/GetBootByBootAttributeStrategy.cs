@@ -23,11 +23,8 @@ namespace AlvoRa.Domain.BootAssemblyStrategies
 
             // If several are flagged, the first in document order wins and the rest are left out
             // of both outputs.
-            var bootAssemblyInner = elements[true].First();
-            var nonBootAssembliesInner = elements.ContainsKey(false) ? elements[false] : Enumerable.Empty<XElement>();
-
-            bootAssembly = bootAssemblyInner;
-            nonBootAssemblies = nonBootAssembliesInner;
+            bootAssembly = elements[true].First();
+            nonBootAssemblies = elements.ContainsKey(false) ? elements[false] : Enumerable.Empty<XElement>();
         }
     }
 }

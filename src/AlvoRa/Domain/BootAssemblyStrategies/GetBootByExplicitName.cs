@@ -29,11 +29,8 @@ namespace AlvoRa.Domain.BootAssemblyStrategies
 
             // If names repeat, the first match is the boot assembly and the other copies are left
             // out.
-            var bootAssemblyInner = elements[true].First();
-            var nonBootAssembliesInner = elements.ContainsKey(false) ? elements[false] : Enumerable.Empty<XElement>();
-
-            bootAssembly = bootAssemblyInner;
-            nonBootAssemblies = nonBootAssembliesInner;
+            bootAssembly = elements[true].First();
+            nonBootAssemblies = elements.ContainsKey(false) ? elements[false] : Enumerable.Empty<XElement>();
         }
     }
 }
