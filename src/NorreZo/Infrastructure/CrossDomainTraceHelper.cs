@@ -17,12 +17,11 @@ namespace NorreZo.Infrastructure
         }
 
         /// <summary>
-        /// All three instances are created in the calling domain, so the parent reference points to
-        /// a local object.
+        /// Both instances are created in the calling domain, so the parent reference points to a
+        /// local object.
         /// </summary>
         public static void StartListening()
         {
-            new CrossDomainTraceHelper();
             var traceHelper = new CrossDomainTraceHelper();
             traceHelper.Register(new CrossDomainTraceHelper());
         }
