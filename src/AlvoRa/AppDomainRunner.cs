@@ -47,10 +47,10 @@ namespace AlvoRa
 
                 // An assembly that is already loaded is reused by simple name, ignoring version,
                 // so no second copy is loaded.
-                var assembly = AppDomain.CurrentDomain.GetAssemblies().Where(aw => aw.GetName().Name == assemblyName.Name).FirstOrDefault();
+                var assembly = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name == assemblyName.Name).FirstOrDefault();
                 if (assembly == null)
                 {
-                    var elem = files.Elements().Where(e => e.Attributes().Where(ax => ax.Name == "name" && ax.Value == assemblyName.Name).Count() > 0).FirstOrDefault();
+                    var elem = files.Elements().Where(e => e.Attributes().Where(a => a.Name == "name" && a.Value == assemblyName.Name).Count() > 0).FirstOrDefault();
                     if (elem != null)
                     {
                         assembly = LoadAssembly(elem, pdbLocation);
@@ -124,10 +124,10 @@ namespace AlvoRa
                 {
                     var assemblyName = new AssemblyName(requestedAssembly.Name);
 
-                    var assembly = AppDomain.CurrentDomain.GetAssemblies().Where(aw => aw.GetName().Name == assemblyName.Name).FirstOrDefault();
+                    var assembly = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name == assemblyName.Name).FirstOrDefault();
                     if (assembly == null)
                     {
-                        var elem = files.Elements().Where(e => e.Attributes().Where(ax => ax.Name == "name" && ax.Value == assemblyName.Name).Count() > 0).FirstOrDefault();
+                        var elem = files.Elements().Where(e => e.Attributes().Where(a => a.Name == "name" && a.Value == assemblyName.Name).Count() > 0).FirstOrDefault();
                         if (elem != null)
                         {
                             assembly = LoadAssembly(elem, pdbLocation);

@@ -38,8 +38,8 @@ namespace NorreZo.Infrastructure
         void Register(CrossDomainTraceHelper parentDomain)
         {
             _parentDomain = parentDomain;
-            var debugListener = new DelegateTraceListener(Write);
-            Trace.Listeners.Add(debugListener);
+            var traceListener = new DelegateTraceListener(Write);
+            Trace.Listeners.Add(traceListener);
         }
 
         void Write(string message)
